@@ -12,7 +12,7 @@ namespace TabsFreePlacement
         /// </summary>
         private static void Postfix()
         {
-            GhostSolid.SolidifyNow(force: true);
+            GhostSolid.SolidifyNow(forceVisual: true);
         }
     }
 }

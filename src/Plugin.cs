@@ -201,8 +201,8 @@ namespace TabsFreePlacement
                 if (m != null)
                 {
                     var pre = typeof(Patch_GhostTransparent).GetMethod("Prefix",
-                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
-                    harmony.Patch(m, new HarmonyMethod(pre), null, null, null, null);
+                        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                    harmony.Patch(m, new HarmonyMethod(pre), null, null, null);
                     Diag.Write("[补丁] 已拦截 PiratePlacementTransparency.MakeTransparent（虚化不再生效）");
                 }
                 else Diag.Write("[补丁] 没找到 MakeTransparent，只能靠逐帧看护");
