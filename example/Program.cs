@@ -25,10 +25,12 @@ namespace Example
         public static void Main()
         {
             Console.OutputEncoding = new UTF8Encoding(false);
+            EngineHost.SetPointer(_pointer);
             SandboxLevel.LoadPlugin();
+            Frames(300); // the game's menus: five seconds before the player opens the sandbox
             _level = SandboxLevel.Build();
             _logPath = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "FreePlacement_diag.log");
-            Frames(1);
+            Frames(30); // the level loads
             PrintLog();
             string line;
             while ((line = Console.ReadLine()) != null)

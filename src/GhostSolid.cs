@@ -206,8 +206,8 @@ namespace TabsFreePlacement
                     // live parts.
                     Parts = _objs.Length;
                     _wasOn = false;
-                    _objs = null;     // 不再常驻扫描，避免把玩家想透明的零件又拉回实体
                     DumpParts("off");
+                    _objs = null;     // 不再常驻扫描，避免把玩家想透明的零件又拉回实体
                     Diag.Write("[虚化] 按钮：已立刻交还原版虚化（部件=" + n + "）");
                 }
             }
