@@ -49,11 +49,12 @@ namespace Example
             Camera cam = camGo.AddComponent<Camera>();
 
             // Ground (top at y = 0), a 4 x 6 x 4 block whose sides are walls, and a pool beyond
-            // the far edge: water surface at y = 0 over a floor at y = -2.
+            // the far edge: water surface at y = 0 over a floor at y = -2 that ends 5 short of
+            // the water's sides (|x| > 10 is water with nothing under it).
             Box("Ground", GroundLayer, new Vector3(0f, -1f, 0f), new Vector3(50f, 2f, 40f));
             Box("Block", GroundLayer, new Vector3(10f, 3f, 5f), new Vector3(4f, 6f, 4f));
             Box("PoolFloor", GroundLayer, new Vector3(0f, -2.5f, 25f), new Vector3(20f, 1f, 10f));
-            Box("Water", WaterLayer, new Vector3(0f, -0.1f, 25f), new Vector3(20f, 0.2f, 10f));
+            Box("Water", WaterLayer, new Vector3(0f, -0.1f, 25f), new Vector3(30f, 0.2f, 10f));
             // A platform (top at y = 1) on a layer outside the brush's masks, past the field's
             // right edge, with nothing behind it.
             Box("Platform", PropLayer, new Vector3(30f, 0.5f, 0f), new Vector3(6f, 1f, 6f));
