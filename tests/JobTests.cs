@@ -145,6 +145,7 @@ namespace Tests
             string output = new Host().Run("key F1", "screen", "wait 0.5", "screen",
                 "click 130 464", "key Backspace", "key Backspace", "key Backspace", "key Backspace", "type 1a2.5", "key Return",
                 "click 130 494", "key Backspace", "key Backspace", "key Backspace", "key Backspace", "click 224 494",
+                "click 130 494", "key Backspace", "key Backspace", "key Backspace", "key Backspace", "type 3", "click 224 494",
                 "wait 0.1", "screen", "click 294 464", "click 100 300", "units", "key F1", "wait 0.3", "screen");
             // Fading in: the background starts faint and reaches 0.55.
             Assert.Contains("texture (10.00, 244.80, 440.00, 428.00) rgba(0.00, 0.00, 0.00, 0.05)", Host.Between(output, "screen", "wait 0.5"));
@@ -154,7 +155,8 @@ namespace Tests
                 Assert.Contains(line, shown);
             Assert.Contains("[输入] 锁定 X = 12.50", output);
             Assert.Contains("[输入] Z 数值无效: \"\"", output);
-            Assert.Contains("\"LOCK: X=12.5\"", Host.Between(output, "wait 0.1", "click 294 464"));
+            Assert.Contains("[输入] 锁定 Z = 3.00", output);
+            Assert.Contains("\"LOCK: X=12.5 Z=3.0\"", Host.Between(output, "wait 0.1", "click 294 464"));
             Assert.Contains("已解除 X 轴锁定", output);
             Assert.Empty(Host.Units(output));                   // the click on the panel placed nothing
             Assert.DoesNotContain("label", Host.Between(output, "wait 0.3"));
@@ -196,18 +198,24 @@ namespace Tests
             Assert.Contains(units, u => u.Y == 0f);     // through it to the ground once ghosted
             Assert.Contains("ShipDeck 图层=Ship 碰撞体=1 开启=0 材质=ShipGhost", output);
             Assert.Contains("虚化地图部件实体化 = false", File.ReadAllText(host.ConfigPath));
+            // Read back at the next start: the deck stays ghosted.
+            output = host.Run("key F1", "wait 0.5", "screen", "click 793 496", "units");
+            Assert.Contains("\"VANILLA (click for solid)\"", output);
+            Assert.Equal(0f, Assert.Single(Host.Units(output)).Y);
         }
 
         [Fact]
         public void Job15_UnitLabelsShowNameAndCoordinatesUntilThePauseMenuOrTheBattle()
         {
-            string output = new Host().Run("click 640 360", "key F1", "wait 0.5", "click 245 644", "wait 1", "screen",
+            var host = new Host();
+            string output = host.Run("click 640 360", "key F1", "wait 0.5", "click 245 644", "wait 1", "screen",
                 "escape on", "wait 1", "screen", "escape off", "wait 1", "battle", "wait 1", "screen");
             string shown = Host.Between(output, "click 245 644", "escape on");
             Assert.Contains("\"Knight\" rgba(0.38, 0.62, 1.00, 1.00)", shown);    // blue team
             Assert.Contains("\"X 0.0  Y 0.0  Z 0.0\"", shown);
             Assert.DoesNotContain("Knight", Host.Between(output, "escape on", "escape off"));
             Assert.DoesNotContain("Knight", Host.Between(output, "battle"));
+            Assert.Contains("\"ON (click to hide)\"", host.Run("key F1", "wait 0.5", "screen"));   // read back at the next start
         }
 
         [Fact]
