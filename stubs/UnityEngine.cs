@@ -297,7 +297,7 @@ namespace UnityEngine
             var events = new List<Event> { new Event { type = EventType.Layout } };
             foreach (KeyCode k in Input.held.Where(Input.GetKeyDown).OrderBy(k => k))
             {
-                if (k == KeyCode.Mouse0 || k == KeyCode.Mouse1) events.Add(new Event { type = EventType.MouseDown, button = k - KeyCode.Mouse0 });
+                if (k == KeyCode.Mouse0 || k == KeyCode.Mouse1) events.Add(new Event { type = EventType.MouseDown });
                 else events.Add(new Event { type = EventType.KeyDown, keyCode = k, character = _chars[k] });
             }
             events.Add(new Event { type = EventType.Repaint });
@@ -329,7 +329,6 @@ namespace UnityEngine
         public Vector2 mousePosition;
         public KeyCode keyCode;
         public char character;
-        public int button;
         public void Use() { type = EventType.Used; }
     }
 
@@ -396,7 +395,6 @@ namespace UnityEngine
     {
         public GUIStyle label = new GUIStyle();
         public GUIStyle textField = new GUIStyle();
-        public GUIStyle button = new GUIStyle();
     }
 
     public static class GUI
@@ -636,14 +634,12 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white { get { return new Color(1f, 1f, 1f, 1f); } }
-        public static Color black { get { return new Color(0f, 0f, 0f, 1f); } }
     }
 
     public struct Rect
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public float xMin { get { return x; } }
         public float yMin { get { return y; } }
         public float xMax { get { return x + width; } }
         public float yMax { get { return y + height; } }
