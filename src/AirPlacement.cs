@@ -407,7 +407,7 @@ namespace TabsFreePlacement
                 }
                 catch { }
                 if (!(bool)_fAllow.GetValue(brush)) return;
-                TFBGames.CursorController ctl = _fCtl.GetValue(brush) as TFBGames.CursorController;
+                TFBGames.CursorController ctl = _fCtl == null ? null : _fCtl.GetValue(brush) as TFBGames.CursorController;
                 if (ctl != null && ctl.IsPointerOverGameObject()) return;
                 if (Plugin.MouseOverPanel) return;
                 GameSceneSequencer seq = _fSeq.GetValue(brush) as GameSceneSequencer;

@@ -413,6 +413,8 @@ namespace TabsFreePlacement
                     GUI.enabled = modeOn && interactive; // 模式关 → Y 轴输入框不可编辑（仍显示）
                     if (AxisField("tabsHeightField", rH, ref _heightText, LockedOrLive(1), _zh ? "设定" : "SET", _zh ? "重置" : "RESET", out reset)) ApplyYInput();
                     if (reset) ResetHeightOnly();
+                    // 任一坐标输入框有焦点时关 IME；都失去焦点才恢复
+                    KeepImeOff(TypingInField);
                     GUI.enabled = en && interactive;
                     // 说明文字放在 Y 行下方，左对齐
                     GUI.color = WithAlpha(modeOn ? new Color(0.70f, 0.90f, 0.70f) : new Color(1f, 0.75f, 0.4f), PanelAlpha);
@@ -508,8 +510,6 @@ namespace TabsFreePlacement
             }
             if (GUI.Button(new Rect(row.x + 168, row.y, 64, 24), setLabel)) clicked = true;
             reset = GUI.Button(new Rect(row.x + 236, row.y, 68, 24), resetLabel);
-            // 有焦点时关 IME；失去焦点恢复
-            KeepImeOff(GUI.GetNameOfFocusedControl() == name);
             return clicked;
         }
         /// <summary>

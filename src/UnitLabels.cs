@@ -545,7 +545,7 @@ namespace TabsFreePlacement
                     float local = Mathf.Clamp01((e.Prog - offset) / Mathf.Max(0.001f, 1f - offset));
                     if (local <= 0.01f) continue;
 
-                    Vector3 worldHead = e.Unit.transform.position;
+                    Vector3 worldHead = e.Unit.transform.position + Vector3.up * e.HeadOffsetY;
                     Vector3 sp = _cam.WorldToScreenPoint(worldHead);
                     // Negative z means the point is behind the camera, where the projection would
                     // be mirrored onto the screen.
@@ -593,13 +593,13 @@ namespace TabsFreePlacement
 
                     DrawLine(boxCenter, headTip,
                         Plugin.WithAlpha(tc, 0.85f * globalA), 2f);
-                    // The arrow head sits at the unit point and its arms run back toward the box,
+                    // The arrow head sits at the unit's head point and its arms run back toward the box,
                     // so it points at the unit.
                     DrawArrowHead(headTip, boxCenter,
                         Plugin.WithAlpha(tc, 0.95f * globalA), 7f);
 
                     GUI.color = Plugin.WithAlpha(tc, globalA);
-                    // A 6 px dot marks the unit point.
+                    // A 6 px dot marks the head point.
                     GUI.DrawTexture(new Rect(headTip.x - 3f, headTip.y - 3f, 6f, 6f), _boxTex);
                     GUI.color = Color.white;
 
