@@ -161,12 +161,11 @@ namespace UnityEngine
 
     public class Material : Object { public Material(string name) { this.name = name; } }
     public class Texture : Object { }
+    /// <summary>Nothing is rendered, so the pixels are not kept.</summary>
     public class Texture2D : Texture
     {
-        private readonly Color[] _pixels;
-        private readonly int _width;
-        public Texture2D(int width, int height) { _width = width; _pixels = new Color[width * height]; }
-        public void SetPixel(int x, int y, Color color) { _pixels[y * _width + x] = color; }
+        public Texture2D(int width, int height) { }
+        public void SetPixel(int x, int y, Color color) { }
         public void Apply() { }
     }
     public class Font : Object
