@@ -21,55 +21,48 @@ namespace TabsFreePlacement
                 if (ModeGate.Sandbox && AirPlacement.GuideActive && AirPlacement.HasCursorPoint)
                 {
                     Camera camera = ResolveCamera();
-                    if (!(camera == null))
+                    if (camera != null)
                     {
                         Vector3 cursorPoint = AirPlacement.CursorPoint;
-                        Vector3 vector;
+                        Vector3 groundEnd;
                         // Ground end priority is the ground hit, then the stored base height under
                         // the cursor, then 20 units below.
                         if (AirPlacement.HasGroundPoint)
                         {
-                            vector = AirPlacement.GroundPoint;
+                            groundEnd = AirPlacement.GroundPoint;
                         }
                         else if (AirPlacement.HasGuideBaseY)
                         {
-                            vector = new Vector3(cursorPoint.x, AirPlacement.GuideBaseY, cursorPoint.z);
+                            groundEnd = new Vector3(cursorPoint.x, AirPlacement.GuideBaseY, cursorPoint.z);
                         }
                         else
                         {
-                            vector = cursorPoint + Vector3.down * 20f;
+                            groundEnd = cursorPoint + Vector3.down * 20f;
                         }
-                        bool flag;
-                        Vector2 vector2 = Project(cursorPoint, camera, out flag);
-                        bool flag2;
-                        Vector2 vector3 = Project(vector, camera, out flag2);
-                        if (!float.IsNaN(vector2.x) && !float.IsNaN(vector3.x))
+                        Vector2 cursorScreen = Project(cursorPoint, camera, out bool cursorBehind);
+                        Vector2 groundScreen = Project(groundEnd, camera, out _);
+                        if (!float.IsNaN(cursorScreen.x) && !float.IsNaN(groundScreen.x))
                         {
                             // Both ends share one x, so the line is vertical on screen. A point
                             // behind the camera projects mirrored, so the other end's x is used.
-                            float num = (flag ? vector3.x : vector2.x);
-                            float x = (num = Mathf.Clamp(num, 0f, Screen.width));
+                            float x = Mathf.Clamp(cursorBehind ? groundScreen.x : cursorScreen.x, 0f, Screen.width);
                             // y is limited to 100000 px beyond the screen, so the line may run
                             // off-screen while rect sizes stay finite.
-                            float y = Mathf.Clamp(vector2.y, -100000f, Screen.height + 100000f);
-                            float y2 = Mathf.Clamp(vector3.y, -100000f, Screen.height + 100000f);
-                            Vector2 vector4 = new Vector2(x, y);
-                            Vector2 vector5 = new Vector2(x, y2);
+                            Vector2 cursorEnd = new Vector2(x, Mathf.Clamp(cursorScreen.y, -100000f, Screen.height + 100000f));
+                            Vector2 groundMark = new Vector2(x, Mathf.Clamp(groundScreen.y, -100000f, Screen.height + 100000f));
                             EnsureTex();
-                            Color color = new Color(1f, 0.85f, 0.35f, 0.35f);
-                            Color color2 = new Color(1f, 1f, 1f, 0.95f);
                             // The wide translucent halo is drawn first so the thin bright core
                             // sits on top.
-                            DrawLine(vector4, vector5, color, 6f);
-                            DrawLine(vector4, vector5, color2, 2.5f);
+                            DrawLine(cursorEnd, groundMark, new Color(1f, 0.85f, 0.35f, 0.35f), 6f);
+                            DrawLine(cursorEnd, groundMark, new Color(1f, 1f, 1f, 0.95f), 2.5f);
                             // The marker is a 13 px square with a 7 px square centred on the
                             // ground end.
-                            float num2 = 13f;
+                            float outer = 13f;
                             GUI.color = new Color(1f, 0.85f, 0.35f, 0.95f);
-                            GUI.DrawTexture(new Rect(vector5.x - num2 * 0.5f, vector5.y - num2 * 0.5f, num2, num2), _tex);
-                            float num3 = 7f;
+                            GUI.DrawTexture(new Rect(groundMark.x - outer * 0.5f, groundMark.y - outer * 0.5f, outer, outer), _tex);
+                            float inner = 7f;
                             GUI.color = new Color(1f, 1f, 1f, 0.95f);
-                            GUI.DrawTexture(new Rect(vector5.x - num3 * 0.5f, vector5.y - num3 * 0.5f, num3, num3), _tex);
+                            GUI.DrawTexture(new Rect(groundMark.x - inner * 0.5f, groundMark.y - inner * 0.5f, inner, inner), _tex);
                             // Resets the tint so later IMGUI drawing isn't coloured.
                             GUI.color = Color.white;
                         }
@@ -84,7 +77,7 @@ namespace TabsFreePlacement
         /// </summary>
         private static void EnsureTex()
         {
-            if (!(_tex != null))
+            if (_tex == null)
             {
                 _tex = new Texture2D(1, 1);
                 _tex.SetPixel(0, 0, Color.white);
@@ -132,12 +125,11 @@ namespace TabsFreePlacement
             try
             {
                 // Fallback: reads the sandbox camera's private m_camera field.
-                MonoBehaviour monoBehaviour = UnityEngine.Object.FindObjectOfType(typeof(SandboxPlacementCamera)) as MonoBehaviour;
-                if (monoBehaviour != null)
+                MonoBehaviour sandboxCam = UnityEngine.Object.FindObjectOfType(typeof(SandboxPlacementCamera)) as MonoBehaviour;
+                if (sandboxCam != null)
                 {
                     FieldInfo field = typeof(SandboxPlacementCamera).GetField("m_camera", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    object obj = ((field == null) ? null : field.GetValue(monoBehaviour));
-                    _cam = obj as Camera;
+                    _cam = field == null ? null : field.GetValue(sandboxCam) as Camera;
                 }
             }
             catch { }
@@ -146,19 +138,19 @@ namespace TabsFreePlacement
 
         private static void DrawLine(Vector2 a, Vector2 b, Color c, float width)
         {
-            Vector2 vector = b - a;
-            float magnitude = vector.magnitude;
+            Vector2 d = b - a;
+            float magnitude = d.magnitude;
             // Segments shorter than 1 px are skipped.
             if (!(magnitude < 1f))
             {
                 // Radians to degrees. A straight-down screen vector (0, 100) gives 90.
-                float num = Mathf.Atan2(vector.y, vector.x) * 57.29578f;
+                float angle = Mathf.Atan2(d.y, d.x) * Mathf.Rad2Deg;
                 GUI.color = c;
                 // The GUI matrix is rotated about a, a horizontal bar is drawn, then the rotation
                 // is undone. Without the undo, later GUI drawing would stay rotated.
-                GUIUtility.RotateAroundPivot(num, a);
+                GUIUtility.RotateAroundPivot(angle, a);
                 GUI.DrawTexture(new Rect(a.x, a.y - width * 0.5f, magnitude, width), _tex);
-                GUIUtility.RotateAroundPivot(-num, a);
+                GUIUtility.RotateAroundPivot(-angle, a);
                 GUI.color = Color.white;
             }
         }
