@@ -23,7 +23,7 @@ namespace TabsFreePlacement
 
         private static FieldInfo _fCamMode;
 
-        private static PropertyInfo _pGameModeManager;
+        private static PropertyInfo _pGameStateManager;
 
         private static PropertyInfo _pGameState;
 
@@ -80,25 +80,25 @@ namespace TabsFreePlacement
                 bool state = true;
                 try
                 {
-                    object obj = ((_fCamMode == null) ? null : _fCamMode.GetValue(_cam));
-                    if (obj != null)
+                    object mode = _fCamMode == null ? null : _fCamMode.GetValue(_cam);
+                    if (mode != null)
                     {
-                        modeName = obj.GetType().Name;
+                        modeName = mode.GetType().Name;
                         // Cached from the first mode object seen and reused for later ones.
-                        if (_pGameModeManager == null)
+                        if (_pGameStateManager == null)
                         {
-                            _pGameModeManager = obj.GetType().GetProperty("GameStateManager", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                            _pGameStateManager = mode.GetType().GetProperty("GameStateManager", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                         }
-                        object obj2 = ((_pGameModeManager == null) ? null : _pGameModeManager.GetValue(obj, null));
-                        if (obj2 != null)
+                        object stateManager = _pGameStateManager == null ? null : _pGameStateManager.GetValue(mode, null);
+                        if (stateManager != null)
                         {
                             if (_pGameState == null)
                             {
-                                _pGameState = obj2.GetType().GetProperty("GameState", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                                _pGameState = stateManager.GetType().GetProperty("GameState", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                             }
-                            object obj3 = ((_pGameState == null) ? null : _pGameState.GetValue(obj2, null));
+                            object gameState = _pGameState == null ? null : _pGameState.GetValue(stateManager, null);
                             // Compares the state's text name, ignoring case.
-                            state = obj3 != null && string.Equals(obj3.ToString(), "PlacementState", StringComparison.OrdinalIgnoreCase);
+                            state = gameState != null && string.Equals(gameState.ToString(), "PlacementState", StringComparison.OrdinalIgnoreCase);
                         }
                     }
                 }
@@ -125,7 +125,7 @@ namespace TabsFreePlacement
             Sandbox = sandbox;
             PlacementState = placement;
             GameModeName = text;
-            Diag.Write("[模式] 沙盒=" + sandbox + " 放置阶段=" + placement + "  GameMode=" + ((text.Length == 0) ? "-" : text));
+            Diag.Write("[模式] 沙盒=" + sandbox + " 放置阶段=" + placement + "  GameMode=" + (text.Length == 0 ? "-" : text));
         }
     }
 }
