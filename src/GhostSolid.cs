@@ -10,11 +10,11 @@ namespace TabsFreePlacement
     /// 做法：按名反射找到该组件及其 colliders / Materials 字段，
     /// 把被关掉的碰撞体重新打开，并调用原版 MakeVisable 恢复材质。
     /// 关闭时按 Materials 表写回透明材质并关掉碰撞体，交还原版虚化。
-    /// 本卡只动本地显示。
+    /// 只动本地显示。
     /// </summary>
     internal static class GhostSolid
     {
-        // ---- 虚化组件探测：工具卡和本卡共用同一条路 ----
+        // ---- 虚化组件探测：挂补丁和补丁自检共用同一条路 ----
         internal static MethodInfo MakeTransparentMethod()
         {
             // Resolves the type on first use. Returns null when either the type or MakeTransparent
@@ -29,7 +29,7 @@ namespace TabsFreePlacement
             return Plugin.GhostSolidOn != null && Plugin.GhostSolidOn.Value;
         }
 
-        // ---- 工具卡切虚化前的拦截口 ----
+        // ---- 原版切虚化前的拦截口 ----
         internal static bool BeforeTransparent()
         {
             // Returns true only after a solid pass has run. False means nothing was changed: the
@@ -54,7 +54,7 @@ namespace TabsFreePlacement
             }
         }
 
-        // ---- 从工具卡立刻重做一次，零件放瞬间就是实体的 ----
+        // ---- 立刻重做一次，零件放瞬间就是实体的 ----
         internal static void SolidifyNow(bool forceVisual)
         {
             try
@@ -80,7 +80,7 @@ namespace TabsFreePlacement
         // ---- 扫一遍所有虚化部件：抓快照、补回碰撞体，需要时调用 MakeVisable ----
         private static void Apply(bool forceVisual)
         {
-            int ex = 0;
+            int mask = 0;
             int parts = 0;
             int cnt = 0;
             UnityEngine.Object[] objs = null;
@@ -103,12 +103,12 @@ namespace TabsFreePlacement
                     }
                     parts++;
                     Collider[] cs = null;
-                    try { cs = _field.GetValue(o) as Collider[]; }
+                    try { cs = _fieldColliders.GetValue(o) as Collider[]; }
                     catch { }
                     // Taken before MakeVisable and before colliders are re-enabled, so a
                     // first-time snapshot records the part as it was found.
                     Snapshot(o, cs);
-                    bool hit = false;
+                    bool anyOff = false;
                     if (cs != null)
                     {
                         for (int j = 0; j < cs.Length; j++)
@@ -120,14 +120,14 @@ namespace TabsFreePlacement
                             }
                             if (!c.enabled)
                             {
-                                hit = true;
+                                anyOff = true;
                             }
                             // Collects the layer bit of every collider, enabled or not. Example:
                             // colliders on layers 0 and 8 give 1 | 256 = 257.
-                            ex |= 1 << c.gameObject.layer;
+                            mask |= 1 << c.gameObject.layer;
                         }
                     }
-                    if (_makeVisible != null && (forceVisual || hit))
+                    if (_makeVisible != null && (forceVisual || anyOff))
                     {
                         try { _makeVisible.Invoke(o, null); }
                         catch (Exception e)
@@ -154,7 +154,7 @@ namespace TabsFreePlacement
             // Caches the list and pushes Tick's next rescan ScanSec (0.5 s) later.
             _objs = objs;
             _nextScan = Time.unscaledTime + ScanSec;
-            ExtraMask = ex;
+            ExtraMask = mask;
             Parts = parts;
             CollidersOn = cnt;
         }
@@ -299,7 +299,7 @@ namespace TabsFreePlacement
                         continue;
                     }
                     Collider[] cs = null;
-                    try { cs = _field == null ? null : _field.GetValue(o) as Collider[]; }
+                    try { cs = _fieldColliders == null ? null : _fieldColliders.GetValue(o) as Collider[]; }
                     catch { }
                     Snapshot(o, cs);
                 }
@@ -371,7 +371,7 @@ namespace TabsFreePlacement
                     int cn = 0;
                     int cnOn = 0;
                     Collider[] cs = null;
-                    try { cs = _field == null ? null : _field.GetValue(o) as Collider[]; }
+                    try { cs = _fieldColliders == null ? null : _fieldColliders.GetValue(o) as Collider[]; }
                     catch { }
                     if (cs != null)
                     {
@@ -412,9 +412,9 @@ namespace TabsFreePlacement
         }
 
         /// <summary>把快照里保存的原始材质/碰撞体开关写回去；没有快照就直接交还虚化</summary>
-        private static void RestoreSnapshot(object o0)
+        private static void RestoreSnapshot(object part)
         {
-            UnityEngine.Object o = o0 as UnityEngine.Object;
+            UnityEngine.Object o = part as UnityEngine.Object;
             Material[] mats;
             if (!_snapMats.TryGetValue(o, out mats))
             {
@@ -434,7 +434,7 @@ namespace TabsFreePlacement
                 Diag.Write("[虚化] 还原快照 " + PathName(c) + " 材质数=" + (mats == null ? -1 : mats.Length)
                     + " 碰撞体数=" + (en == null ? -1 : en.Length));
                 Collider[] cs = null;
-                try { cs = _field == null ? null : _field.GetValue(o) as Collider[]; }
+                try { cs = _fieldColliders == null ? null : _fieldColliders.GetValue(o) as Collider[]; }
                 catch { }
                 if (cs != null && en != null)
                 {
@@ -494,7 +494,7 @@ namespace TabsFreePlacement
             // Kept in a separate try so colliders are turned off even if the material step failed.
             try
             {
-                Collider[] cs = _field == null ? null : _field.GetValue(o) as Collider[];
+                Collider[] cs = _fieldColliders == null ? null : _fieldColliders.GetValue(o) as Collider[];
                 if (cs != null)
                 {
                     for (int i = 0; i < cs.Length; i++)
@@ -556,7 +556,7 @@ namespace TabsFreePlacement
                     CollidersOn = 0;
                     return;
                 }
-                int ex = 0;
+                int mask = 0;
                 int cnt = 0;
                 for (int i = 0; i < _objs.Length; i++)
                 {
@@ -569,11 +569,11 @@ namespace TabsFreePlacement
                         return;
                     }
                     Collider[] cs = null;
-                    try { cs = _field.GetValue(o) as Collider[]; }
+                    try { cs = _fieldColliders.GetValue(o) as Collider[]; }
                     catch { }
                     if (cs != null)
                     {
-                        bool hit = false;
+                        bool anyOff = false;
                         for (int j = 0; j < cs.Length; j++)
                         {
                             Collider c = cs[j];
@@ -583,13 +583,13 @@ namespace TabsFreePlacement
                             }
                             if (!c.enabled)
                             {
-                                hit = true;
+                                anyOff = true;
                             }
-                            ex |= 1 << c.gameObject.layer;
+                            mask |= 1 << c.gameObject.layer;
                         }
                         // Unlike Apply, this pass takes no snapshots and calls MakeVisable only on
                         // parts with a disabled collider.
-                        if (hit)
+                        if (anyOff)
                         {
                             if (_makeVisible != null)
                             {
@@ -611,7 +611,7 @@ namespace TabsFreePlacement
                         }
                     }
                 }
-                ExtraMask = ex;
+                ExtraMask = mask;
                 Parts = _objs.Length;
                 CollidersOn = cnt;
                 // _lastParts starts at -1, so the first full pass always dumps the parts.
@@ -626,7 +626,7 @@ namespace TabsFreePlacement
                 }
                 // LogState applies its own 3-second limit. Because _lastMask changes only when a
                 // log is written, a throttled change is retried on later ticks.
-                if (ex != _lastMask)
+                if (mask != _lastMask)
                 {
                     LogState();
                 }
@@ -679,7 +679,7 @@ namespace TabsFreePlacement
         }
 
         private static Type _type;
-        private static FieldInfo _field;           // Collider[] colliders
+        private static FieldInfo _fieldColliders;  // Collider[] colliders
         private static FieldInfo _fieldMaterials;  // 虚化部件材质表 Materials
         private static FieldInfo _fElemMat;        // 元素字段 m_Material
         private static FieldInfo _fElemIdx;        // 元素字段 m_MaterialIndex
@@ -704,7 +704,7 @@ namespace TabsFreePlacement
         {
             // Success requires both the type and the colliders field. If the type exists but the
             // field does not, every call repeats the assembly search and the log line.
-            if (_type != null && _field != null)
+            if (_type != null && _fieldColliders != null)
             {
                 return true;
             }
@@ -721,7 +721,7 @@ namespace TabsFreePlacement
                         continue;
                     }
                     _type = types[i];
-                    _field = _type.GetField("colliders", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                    _fieldColliders = _type.GetField("colliders", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                     _fieldMaterials = _type.GetField("Materials", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                     // Element fields are resolved only when Materials is an array. Otherwise they
                     // stay null, and the material code falls back to position-based indices and
@@ -736,7 +736,7 @@ namespace TabsFreePlacement
                     _makeVisible = _type.GetMethod("MakeVisable", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                     _makeTransparent = _type.GetMethod("MakeTransparent", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                     Diag.Write("[虚化] 找到原版虚化组件 " + _type.FullName
-                        + " colliders字段=" + (_field != null)
+                        + " colliders字段=" + (_fieldColliders != null)
                         + " MakeVisable=" + (_makeVisible != null) + " MakeTransparent=" + (_makeTransparent != null));
                     // The first type with this name wins.
                     break;
@@ -750,7 +750,7 @@ namespace TabsFreePlacement
             {
                 Diag.Write("[虚化] 类型探测失败: " + e.Message);
             }
-            return _type != null && _field != null;
+            return _type != null && _fieldColliders != null;
         }
     }
 }
