@@ -453,7 +453,7 @@ namespace TabsFreePlacement
                         cursorPos.y = planeY;
                     }
                     // A non-finite cursor falls back to the ray origin.
-                    if (!Plugin.Fin(cursorPos.x) || !Plugin.Fin(cursorPos.z) || !Plugin.Fin(cursorPos.y)) cursorPos = ray.origin;
+                    if (!Plugin.IsFinite(cursorPos.x) || !Plugin.IsFinite(cursorPos.z) || !Plugin.IsFinite(cursorPos.y)) cursorPos = ray.origin;
                     final = cursorPos; final.y = y;
                 }
                 // LastRaw is stored before the axis locks are applied, so a new lock records the
@@ -465,7 +465,7 @@ namespace TabsFreePlacement
                 if (!active && !groundHit) return;
                 InAir = active;
                 Vector3 raw = AxisLock.Apply(final);
-                if (!Plugin.Fin(raw.x) || !Plugin.Fin(raw.y) || !Plugin.Fin(raw.z))
+                if (!Plugin.IsFinite(raw.x) || !Plugin.IsFinite(raw.y) || !Plugin.IsFinite(raw.z))
                 {
                     if (HasRaw) raw = LastRaw; else return;
                 }
@@ -540,7 +540,7 @@ namespace TabsFreePlacement
                     }
                 }
                 finally { SpawningAirborne = false; brush.PreventPlacementBuffer(interval); }
-                if (!_loggedFirst) { _loggedFirst = true; Diag.Write("[悬空] 首次悬空放置成功 虚影=" + Fmt(raw) + " 落点=" + Fmt(target) + " team=" + team); Plugin.L.LogInfo("[自由放置] 悬空放置已生效"); }
+                if (!_loggedFirst) { _loggedFirst = true; Diag.Write("[悬空] 首次悬空放置成功 虚影=" + Fmt(raw) + " 落点=" + Fmt(target) + " team=" + team); Plugin.Log.LogInfo("[自由放置] 悬空放置已生效"); }
                 float now = Time.unscaledTime;
                 if (now - _lastAirLog > 1f) { _lastAirLog = now; Diag.Write("[悬空] 放置 虚影=" + Fmt(raw) + " 落点=" + Fmt(target) + " 高度偏移=" + _heightOffset.ToString("F2")); }
             }

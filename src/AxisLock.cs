@@ -103,7 +103,7 @@ namespace TabsFreePlacement
         internal static void SetAxis(int axis, float v)
         {
             // NaN or infinity is stored as 0.
-            if (!Plugin.Fin(v))
+            if (!Plugin.IsFinite(v))
             {
                 v = 0f;
             }

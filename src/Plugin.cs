@@ -16,15 +16,15 @@ namespace TabsFreePlacement
         // 每帧按 unscaledTime 走进度，退场中断接入场时从当前进度继续走，不背过冲。
         private const float FadeInTime = 0.18f;
         private const float FadeOutTime = 0.13f;
-        private const float BindOutTime = 0.22f;
-        private const float BindInTime = 0.16f;
+        private const float BindInTime = 0.22f;
+        private const float BindOutTime = 0.16f;
         /// <summary>
         /// BuildHintText fills exactly this many entries. The label height textH in OnGUI is fixed,
         /// so adding a line also needs more room there.
         /// </summary>
         private const int HintLines = 8;
         public static Plugin Inst;
-        public static BepInEx.Logging.ManualLogSource L;
+        public static BepInEx.Logging.ManualLogSource Log;
 
         // 配置
         public static ConfigEntry<bool> TerrainUnlock;
@@ -64,7 +64,7 @@ namespace TabsFreePlacement
         /// <summary>
         /// True only for finite values, so NaN and both infinities are rejected.
         /// </summary>
-        internal static bool Fin(float v) { return !float.IsNaN(v) && !float.IsInfinity(v); }
+        internal static bool IsFinite(float v) { return !float.IsNaN(v) && !float.IsInfinity(v); }
         /// <summary>
         /// Multiplies the existing alpha instead of replacing it. A base alpha of 0.5 at panel
         /// alpha 0.5 draws at 0.25.
@@ -78,21 +78,21 @@ namespace TabsFreePlacement
             // (leaving the sandbox, placement going inactive) starts the fade-out.
             bool on = HintVisible && ShowHint != null && ShowHint.Value && ModeGate.Sandbox && AirPlacement.PlacementActive;
             float dt = Time.unscaledDeltaTime;
-            float ar = on ? FadeInTime : FadeOutTime;
+            float duration = on ? FadeInTime : FadeOutTime;
             // Guards the division below. A zero or negative duration snaps straight to the end
             // value.
-            if (ar <= 0f) { PanelAlpha = on ? 1f : 0f; return; }
+            if (duration <= 0f) { PanelAlpha = on ? 1f : 0f; return; }
             else
             {
                 // Each step advances from the current alpha, so reversing mid-fade carries on from
                 // where it is. At 60 fps, dt ≈ 0.0167, so the fade-in moves about 0.093 per frame
                 // and takes about 11 frames.
-                float nv = dt / ar;
-                PanelAlpha = on ? Mathf.Min(1f, PanelAlpha + nv) : Mathf.Max(0f, PanelAlpha - nv);
+                float delta = dt / duration;
+                PanelAlpha = on ? Mathf.Min(1f, PanelAlpha + delta) : Mathf.Max(0f, PanelAlpha - delta);
             }
             // 按键绑定滑块 0/1 单独走
             bool bOn = BindPanelOpen && on;
-            float denom = bOn ? BindOutTime : BindInTime;
+            float denom = bOn ? BindInTime : BindOutTime;
             float step = Time.unscaledDeltaTime / denom;
             BindSlide = bOn ? Mathf.Min(1f, BindSlide + step) : Mathf.Max(0f, BindSlide - step);
             // Hiding the panel closes the bind list and cancels any key capture, so the list
@@ -106,7 +106,7 @@ namespace TabsFreePlacement
         /// </summary>
         void Awake()
         {
-            Inst = this; L = Logger;
+            Inst = this; Log = Logger;
             TerrainUnlock = Config.Bind("地形限制", "解除地形放置限制", true,
                 "true = 陡坡/侧壁/水面等原本禁止放置的图层也可以放兵种；false = 还原原版。 / true = steep slopes, walls and water can accept units; false = vanilla rules.");
             AirUnlock = Config.Bind("悬空放置", "启用悬空放置", true,
@@ -133,9 +133,7 @@ namespace TabsFreePlacement
                 "常态（堆叠模式关闭）下长按连放的间隔。默认 0 = 无间隔：每帧都能放一个（实际速度只受帧率限制）；堆叠模式下的节奏见“堆叠间隔”。 / Repeat interval while holding the place button in normal mode. 0 = no interval, one unit per frame (limited only by frame rate).");
             HoldDelay = Config.Bind("悬空放置", "长按连放起始延迟(秒)", 0.15f,
                 "按住这么久了才开始连续放置；比这更短的点击只放一个兵种（防止手抖一次冒出好几个）。 / How long the button must be held before auto-repeat starts.");
-            // The default reuses BindInTime (0.16 s), so changing that constant also changes the
-            // stack-interval default written for new config files.
-            StackInterval = Config.Bind("悬空放置", "堆叠间隔(秒)", BindInTime,
+            StackInterval = Config.Bind("悬空放置", "堆叠间隔(秒)", 0.16f,
                 "堆叠模式（O 键开启）下，在已有兵种的位置长按连放的间隔（默认 0.16 秒一个）。 / Repeat interval when stacking on an occupied spot in stack mode (0.16 s default).");
             KeyStackMode = Config.Bind("按键", "切换堆叠模式", KeyCode.O,
                 "按一下开/关堆叠模式。关着时鼠标停在已有兵种上放不进去；开着时才能在已有兵种处连放堆叠。 / Toggles stack mode; when off you cannot place onto an occupied spot, when on you can.");
@@ -183,12 +181,12 @@ namespace TabsFreePlacement
                 // 把当前程序集里的每个 [HarmonyPatch] 类全部挂上
                 harmony.PatchAll(typeof(Plugin).Assembly);
                 Diag.Write("[补丁] Harmony 全部应用成功");
-                L.LogInfo("[自由放置] 补丁已全部应用");
+                Log.LogInfo("[自由放置] 补丁已全部应用");
             }
             catch (Exception e)
             {
                 Diag.Write("[补丁] 失败: " + e);
-                L.LogError("[自由放置] 补丁失败: " + e);
+                Log.LogError("[自由放置] 补丁失败: " + e);
             }
             // 虚化拦截（放置时把地图部件弄半透明 + 关碰撞体）：在源头拦掉它，让这些部件常驻保持实体；
             // 找不到该方法就只靠逐帧看护（GhostSolid.Tick）
@@ -640,7 +638,7 @@ namespace TabsFreePlacement
                                : "LOCK KEYS: " + KeyText(KeyLockX) + " X / " + KeyText(KeyLockZ) + " Z / " + KeyText(KeyLockY) + " Y (combinable)";
             // 连续放置间隔（默认 0 = 无间隔，每帧能放）与堆叠间隔
             float cd = Cooldown == null ? 0f : Cooldown.Value;
-            float si = StackInterval == null ? BindInTime : StackInterval.Value;
+            float si = StackInterval == null ? 0.16f : StackInterval.Value;
             string cdText = cd <= 0f ? (zh ? "无间隔（每帧一个）" : "no interval (per frame)") : cd.ToString("F2") + (zh ? " 秒" : "s");
             lines[5] = (zh ? "放置： " : "PLACE: ") + cdText + (zh ? " / 堆叠 " : " / STACK ") + si.ToString("F2") + (zh ? " 秒" : "s"); // 常态间隔 + 堆叠间隔
             lines[6] = (zh ? "提示栏： " : "HINT: ") + KeyText(KeyHint) + (zh ? " 显示/隐藏" : " show/hide");  // 显示/隐藏提示栏
@@ -654,7 +652,7 @@ namespace TabsFreePlacement
         {
             try
             {
-                _fontTry();
+                TryLoadFont();
                 // With no font, _style stays null. OnGUI then calls BuildStyle again on every pass
                 // and draws nothing.
                 if (_font == null) { return; } // 没有有效字体就不绘制任何文字
@@ -668,7 +666,7 @@ namespace TabsFreePlacement
             catch { _style = null; }
         }
         // 依次试几款 Windows 常见 CJK 字体；都不行就退回 Unity 内置字体；已建过则不重建
-        private void _fontTry()
+        private void TryLoadFont()
         {
             // The font is cached after the first success. The OS lookup tries the names in order
             // at size 16.
