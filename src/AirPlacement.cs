@@ -396,7 +396,7 @@ namespace TabsFreePlacement
                 SandboxPlacementCamera cam = _fCam.GetValue(brush) as SandboxPlacementCamera;
                 if (cam == null) return;
                 if (cam.IsInFreeLook() || cam.IsReturning || cam.IsResettingRotation) return;
-                if (Landfall.TABS.SceneSettings.IsEditingLine) return;
+                if (SceneSettings.IsEditingLine) return;
                 EnsureCursorVisible(cursor);
                 PlacementActive = true;
                 try
@@ -420,9 +420,7 @@ namespace TabsFreePlacement
                 // The invalid-placement mask is included so the ray stops on invalid surfaces
                 // instead of passing through them.
                 int primary = cursor.PrimaryActionMask.value | cursor.InvalidUnitPlacementMask.value;
-                RaycastHit hit; bool groundHit;
-                bool viaWide = false;
-                groundHit = CastGround(ray.origin, ray.direction, primary, cursor, out hit, out viaWide);
+                bool groundHit = CastGround(ray.origin, ray.direction, primary, cursor, out RaycastHit hit, out bool viaWide);
                 DiagGround(ray, groundHit, hit, viaWide);
                 if (groundHit) { _groundY = hit.point.y; _hasGroundY = true; }
                 bool active = Plugin.AirMode && unlock;
@@ -476,15 +474,14 @@ namespace TabsFreePlacement
                 {
                     try
                     {
-                        Vector3 qq = new Vector3(raw.x, raw.y + 80f, raw.z);
+                        Vector3 from = new Vector3(raw.x, raw.y + 80f, raw.z);
                         RaycastHit h2; bool wd;
-                        if (CastGround(qq, Vector3.down, primary, cursor, out h2, out wd, 300f)) raw.y = h2.point.y;
+                        if (CastGround(from, Vector3.down, primary, cursor, out h2, out wd, 300f)) raw.y = h2.point.y;
                     }
                     catch { }
                 }
                 Quaternion rot = Quaternion.identity; Team team = Team.Red;
-                Landfall.TABS.SceneSettings.TeamRequestReslut res;
-                try { res = Landfall.TABS.SceneSettings.GetTeamTerritory(raw, ref rot); team = res.Team; } catch { }
+                try { team = SceneSettings.GetTeamTerritory(raw, ref rot).Team; } catch { }
                 cursor.transform.position = raw;
                 try { _fTeam.SetValue(brush, team); } catch { }
                 // CanPlace takes the position by ref, so a copy is passed and raw stays unchanged.
@@ -497,9 +494,9 @@ namespace TabsFreePlacement
                     {
                         // Casts down from 1 above the airborne cursor to find the ground point
                         // under it, falling back to the plane height.
-                        Vector3 ray2 = new Vector3(raw.x, raw.y + 1f, raw.z);
+                        Vector3 from = new Vector3(raw.x, raw.y + 1f, raw.z);
                         RaycastHit h2; bool wd;
-                        if (CastGround(ray2, Vector3.down, primary, cursor, out h2, out wd, 50000f))
+                        if (CastGround(from, Vector3.down, primary, cursor, out h2, out wd, 50000f))
                         {
                             GroundPoint = h2.point; HasGroundPoint = true;
                         }
@@ -517,13 +514,13 @@ namespace TabsFreePlacement
                 // The cursor state is set before the click check so it updates every frame even
                 // when nothing is placed.
                 if (!ConsumeClick()) return;
-                Vector3 LandSquareOffset = Vector3.zero;
+                Vector3 squareOffset = Vector3.zero;
                 Unit u;
-                try { u = bp.UnitBase.GetComponent<Unit>(); if (u != null) { LandSquareOffset = u.PlacementSquare.Offset; LandSquareOffset.y = 0f; } } catch { }
+                try { u = bp.UnitBase.GetComponent<Unit>(); if (u != null) { squareOffset = u.PlacementSquare.Offset; squareOffset.y = 0f; } } catch { }
                 // Shifts by the placement square's horizontal offset, rotated, so the square is
                 // centred on the cursor. Example: offset (0, 0, 1) with no rotation puts the
                 // target 1 back along Z.
-                Vector3 target = raw - rot * LandSquareOffset;
+                Vector3 target = raw - rot * squareOffset;
                 // True only while PlaceUnit runs; the finally resets it and sets the placement
                 // buffer even if placement throws.
                 SpawningAirborne = active;
@@ -574,8 +571,7 @@ namespace TabsFreePlacement
         {
             try
             {
-                PlacementSquare ps = u.PlacementSquare;
-                Vector3 s = ps.Size;
+                Vector3 s = u.PlacementSquare.Size;
                 if (s.x > 0.01f && s.z > 0.01f && s.y > 0.01f) return s;
             }
             catch { }
