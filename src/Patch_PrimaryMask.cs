@@ -22,7 +22,7 @@ namespace TabsFreePlacement
             {
                 __result = new LayerMask
                 {
-                    value = (__result.value | extraMask)
+                    value = __result.value | extraMask
                 };
             }
         }

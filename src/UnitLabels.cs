@@ -279,10 +279,7 @@ namespace TabsFreePlacement
                     // Inactive objects are skipped, so their entries stay not alive.
                     if (u == null || u.gameObject == null || !u.gameObject.activeInHierarchy) continue;
 
-                    Entry existing = null;
-                    if (!_byUnit.TryGetValue(u, out existing)) existing = null;
-
-                    if (existing != null)
+                    if (_byUnit.TryGetValue(u, out Entry existing))
                     {
                         existing.Alive = true;
                         continue;
@@ -554,7 +551,6 @@ namespace TabsFreePlacement
                     // Screen points count y from the bottom and GUI rects count from the top, so y
                     // is flipped.
                     Vector2 headTip = new Vector2(sp.x, Screen.height - sp.y);
-                    Vector2 headScreenPos = headTip;
 
                     Color tc = e.TeamCol;
                     float globalA = _alpha * local;
@@ -570,9 +566,9 @@ namespace TabsFreePlacement
 
                     // The box is centred on the unit and kept 4 px inside the left and right
                     // screen edges.
-                    float boxX = headScreenPos.x - boxW * 0.5f;
+                    float boxX = headTip.x - boxW * 0.5f;
                     boxX = Mathf.Clamp(boxX, 4f, Screen.width - boxW - 4f);
-                    float above = headScreenPos.y - BoxGapPx - boxH;
+                    float above = headTip.y - BoxGapPx - boxH;
                     bool aboveOk = above >= 4f;
                     // The box sits above the unit when its top stays at least 4 px below the
                     // screen top; otherwise it goes below the unit. It is then clamped to stay on
@@ -587,15 +583,15 @@ namespace TabsFreePlacement
 
                     // The connector starts at the box edge facing the unit: bottom centre when the
                     // box is above, top centre when it is below.
-                    Vector2 boxCenter = aboveOk
+                    Vector2 boxEdge = aboveOk
                         ? new Vector2(box.x + box.width * 0.5f, box.yMax)
                         : new Vector2(box.x + box.width * 0.5f, box.yMin);
 
-                    DrawLine(boxCenter, headTip,
+                    DrawLine(boxEdge, headTip,
                         Plugin.WithAlpha(tc, 0.85f * globalA), 2f);
                     // The arrow head sits at the unit's head point and its arms run back toward the box,
                     // so it points at the unit.
-                    DrawArrowHead(headTip, boxCenter,
+                    DrawArrowHead(headTip, boxEdge,
                         Plugin.WithAlpha(tc, 0.95f * globalA), 7f);
 
                     GUI.color = Plugin.WithAlpha(tc, globalA);
