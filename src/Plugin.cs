@@ -484,7 +484,7 @@ namespace TabsFreePlacement
             if (!wasFocused) text = display; // 没输入时显示对应轴的值
             // 输入框有焦点时拦掉非数字的可见字符
             Event ce = Event.current;
-            if (ce != null && wasFocused && ce.type == EventType.KeyDown && ce.character != (char)0)
+            if (ce != null && wasFocused && ce.type == EventType.KeyDown && ce.character != '\0')
             {
                 char c = ce.character;
                 // Printable non-numeric keys are swallowed before TextField sees them. Control
@@ -581,11 +581,9 @@ namespace TabsFreePlacement
         {
             if (!AirMode) { Diag.Write("[输入] 未开启悬空模式，Y 轴不可调（先按 F2 开启悬空模式）"); return; }
             string s = (_heightText ?? "").Trim();
-            float v;
             // Invariant culture, so "1.5" parses the same under locales that use a comma decimal
             // separator.
-            bool ok = float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
-            if (!ok) { Diag.Write("[输入] Y 轴数值无效: \"" + s + "\""); return; }
+            if (!float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float v)) { Diag.Write("[输入] Y 轴数值无效: \"" + s + "\""); return; }
             AxisLock.SetAxis(1, v); Diag.Write("[输入] Y 轴（高度）已锁定为 " + v.ToString("F2"));
         }
         // 各按键重置：只动对应功能，幂等归零
@@ -600,9 +598,7 @@ namespace TabsFreePlacement
         private void ApplyAxisInput(int i)
         {
             string s = (_axisText[i] ?? "").Trim();
-            float v;
-            bool ok = float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
-            if (!ok) { Diag.Write("[输入] " + AxisName(i) + " 数值无效: \"" + s + "\""); return; }
+            if (!float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float v)) { Diag.Write("[输入] " + AxisName(i) + " 数值无效: \"" + s + "\""); return; }
             AxisLock.SetAxis(i, v);
             Diag.Write("[输入] 锁定 " + AxisName(i) + " = " + v.ToString("F2"));
         }
