@@ -589,8 +589,8 @@ namespace TabsFreePlacement
 
                     DrawLine(boxEdge, headTip,
                         Plugin.WithAlpha(tc, 0.85f * globalA), 2f);
-                    // The arrow head sits at the unit's head point and its arms run back toward the box,
-                    // so it points at the unit.
+                    // The arrow head sits at the unit's head point and its arms run back toward the
+                    // box, so it points at the unit.
                     DrawArrowHead(headTip, boxEdge,
                         Plugin.WithAlpha(tc, 0.95f * globalA), 7f);
 
